@@ -316,7 +316,7 @@ namespace Encore.BL.DeviceDefinition.Parser
                     Log.LogInfo(string.Format("Looking for a device feature {0} that doesn't exist.", deviceFeatureID));
                 }
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 Log.LogWarn(string.Format("Error determining if the deivce {0}, for patient {1} is capable of feature {2}.",
                                             deviceCode,
@@ -449,7 +449,7 @@ namespace Encore.BL.DeviceDefinition.Parser
                 firmware = ParserFirmwareToDecimal(strFirmware);
                 this._patientDownloadDeviceFirmwareCache = firmware;
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 Log.LogError("Error getting the device firmware.", ex, MethodBase.GetCurrentMethod().DeclaringType);
             }
@@ -499,7 +499,7 @@ namespace Encore.BL.DeviceDefinition.Parser
                     object o = item.GetType().GetProperty(settingProp).GetValue(item, BindingFlags.Default, null, null, null);
                     bIsNull = (o == null);
                 }
-                catch (Exception ex)
+                catch (System.Exception ex)
                 {
                     string msg = "Error determing if setting value {0} is null.";
                     msg = string.Format(msg, FullSettingPropertyName);
@@ -1209,7 +1209,7 @@ namespace Encore.BL.DeviceDefinition.Parser
                         }
                     }
                 }
-                catch (Exception ex)
+                catch (System.Exception ex)
                 {
                     Log.LogDebug(string.Format("Error getting setting value for setting {0}, property {1}", settingName, settingProp),
                                                               ex, MethodBase.GetCurrentMethod().DeclaringType);
@@ -1251,7 +1251,7 @@ namespace Encore.BL.DeviceDefinition.Parser
                     item.GetType().GetProperty(settingProp).SetValue(item, value, BindingFlags.Default, null, null, null);
                     item.Changed = true;
                 }
-                catch (Exception ex)
+                catch (System.Exception ex)
                 {
                     Log.LogDebug(string.Format("Error setting value for setting {0}, property {1}", settingName, settingProp),
                                                               ex, MethodBase.GetCurrentMethod().DeclaringType);
@@ -1294,7 +1294,7 @@ namespace Encore.BL.DeviceDefinition.Parser
                     }
                     item.Changed = true;
                 }
-                catch (Exception ex)
+                catch (System.Exception ex)
                 {
                     Log.LogDebug(string.Format("Error setting list value for setting {0}, property {1}", settingName, settingProp),
                                                               ex, MethodBase.GetCurrentMethod().DeclaringType);

@@ -87,7 +87,7 @@ namespace Encore.BL.DeviceDefinition.Parser
                 InsertPrescriptionTranslations(translationsXml);
                 _dalTransaction.CommitTransaction();
             }
-            catch (Exception)
+            catch (System.Exception)
             {
                 _dalTransaction.RollbackTransaction();
                 throw;

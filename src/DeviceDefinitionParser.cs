@@ -18,8 +18,6 @@ using Encore.Encryption;
 using Encore.Exception;
 using Encore.DataContainers.Prescription;
 using Encore.BL.Validation.Interface;
-using Encore.DataContainers.Report;
-using Encore.DataContainers.Therapy;
 using Encore.Logger;
 using Microsoft.Practices.EnterpriseLibrary.Validation;
 
