@@ -227,21 +227,17 @@ namespace Encore.BL.DeviceDefinition.Parser
             lock (deviceDefinitionLock)
             {
                 // Brazilian Portuguese keeps its own entry. Every other culture is keyed by its
-                // first two letters, so "fr-CA" and "fr-FR" both map to "fr".
+                // full name, since the parser picks the language from it: "fr-CA" and "fr-FR"
+                // read different languages.
                 if (culture.Name.Contains("pt-BR"))
                 {
                     key = "pt-br";
                 }
                 else
                 {
-                    // The culture name must have at least two characters, or Substring throws
-                    // ArgumentOutOfRangeException.
-                    key = culture.Name.Substring(0, 2).ToLower();
+                    key = culture.Name.ToLower();
                 }
 
-                // The parser receives the full culture, but the entry is keyed by the short name.
-                // Whichever regional culture loads first supplies the text for every culture that
-                // shares its key.
                 if (!translations.ContainsKey(key))
                 {
                     DeviceDefinitionParser parser = new DeviceDefinitionParser();
@@ -251,8 +247,8 @@ namespace Encore.BL.DeviceDefinition.Parser
                 text = translations[key];
             }
 
-            // The cached dictionary is returned directly and is shared by every culture that maps
-            // to the same key.
+            // The cached dictionary is returned directly and is shared by every caller of the
+            // same culture.
             return text;
         }
 
