@@ -122,11 +122,6 @@ namespace System.Workflow.Activities.Rules
         {
             return (bool)_lambda.Invoke(thisObject);
         }
-
-        public override string ToString()
-        {
-            return _lambda.Expression.ToString();
-        }
     }
 
     public class RuleAction

@@ -84,7 +84,7 @@ namespace Encore.Tests
             Assert.Equal(new[] { "Standard", "Heated" }, DeviceDefinitionUtilities.GetCircuitTypes("ZB300"));
             Assert.Equal(new[] { "CPAP", "AutoCPAP" }, DeviceDefinitionUtilities.GetUnitModes("ZB300", "Standard"));
             Assert.Equal(new[] { "CPAP" }, DeviceDefinitionUtilities.GetUnitModes("ZB300", "Heated"));
-            Assert.Equal(new[] { "CPAP", "AutoCPAP" }, DeviceDefinitionUtilities.GetUnitModes("ZB300").Keys);
+            Assert.Equal(new[] { "CPAP=Constant pressure", "AutoCPAP=Automatic pressure" }, DeviceDefinitionUtilities.GetUnitModes("ZB300").Select(mode => mode.Key + "=" + mode.Value));
             Assert.Equal(new[] { "None" }, DeviceDefinitionUtilities.GetUnitModeAttributes("ZB300", "Standard", "AutoCPAP"));
 
             Dictionary<string, KeyValuePair<string, string>> encodings = DeviceDefinitionUtilities.GetSupportedEncodings("ZB300", "Standard", "CPAP", "None");
@@ -109,8 +109,9 @@ namespace Encore.Tests
         }
 
         [Fact]
-        public void A_language_without_a_text_falls_back_to_english()
+        public void A_culture_reads_its_own_language_and_falls_back_to_english()
         {
+            Assert.Equal("Pression constante", DeviceDefinitionUtilities.GetTranslations(new CultureInfo("fr-FR"))["CPAP"]);
             Dictionary<string, string> german = DeviceDefinitionUtilities.GetTranslations(new CultureInfo("de-DE"));
             Assert.Equal("Konstanter Druck", german["CPAP"]);
             Assert.Equal("No comfort setting", german["None"]);
@@ -145,6 +146,7 @@ namespace Encore.Tests
             DeviceUIPrescriptionDefinition another = DeviceDefinitionUtilities.GetDeviceDefinition(typeof(DeviceDefinitionBO), "ZB300", "Standard", "CPAP", "None");
             Assert.Equal(10m, another.DisplaySettingsGroups["Pressure"].DisplaySettings[1].CurrentValue);
             Assert.Equal(6, another.DevicePresentetionRules.Rules.Count);
+            Assert.Equal(6, DeviceDefinitionUtilities.GetDeviceUIPresentationRules("ZB300", "Standard", "CPAP", "None").Rules.Count);
         }
     }
 }
