@@ -85,7 +85,7 @@ namespace Encore.Tests
             Assert.Equal(new[] { "CPAP", "AutoCPAP" }, DeviceDefinitionUtilities.GetUnitModes("ZB300", "Standard"));
             Assert.Equal(new[] { "CPAP" }, DeviceDefinitionUtilities.GetUnitModes("ZB300", "Heated"));
             Assert.Equal(new[] { "CPAP=Constant pressure", "AutoCPAP=Automatic pressure" }, DeviceDefinitionUtilities.GetUnitModes("ZB300").Select(mode => mode.Key + "=" + mode.Value));
-            Assert.Equal(new[] { "None" }, DeviceDefinitionUtilities.GetUnitModeAttributes("ZB300", "Standard", "AutoCPAP"));
+            Assert.Equal(new[] { "None", "Flex" }, DeviceDefinitionUtilities.GetUnitModeAttributes("ZB300", "Standard", "CPAP"));
 
             Dictionary<string, KeyValuePair<string, string>> encodings = DeviceDefinitionUtilities.GetSupportedEncodings("ZB300", "Standard", "CPAP", "None");
             Assert.Equal(new[] { "SDCard=1.0", "Modem=1.0" }, encodings.Select(encoding => encoding.Key + "=" + encoding.Value.Key + "." + encoding.Value.Value));

@@ -3,7 +3,6 @@ using System.Security.Principal;
 using System.Threading;
 using Encore.BL.DeviceDefinition.Parser;
 using Encore.BL.Validation;
-using Encore.DataContainers.Prescription;
 using Encore.DataContainers.Security;
 using Xunit;
 

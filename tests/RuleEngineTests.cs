@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Workflow.Activities.Rules;
 using Encore.BL.DeviceDefinition.Parser;

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Xml.Linq;
@@ -42,7 +41,7 @@ namespace Encore.DAL.Sqlite
         /// <summary>
         /// A command on the connection, inside the open transaction if there is one.
         /// </summary>
-        internal SqliteCommand CreateCommand(string sql, (string Name, object Value)[] parameters)
+        internal SqliteCommand CreateCommand(string sql, params (string Name, object Value)[] parameters)
         {
             SqliteCommand command = Connection.CreateCommand();
             command.Transaction = _transaction;
@@ -84,27 +83,27 @@ namespace Encore.DAL.Sqlite
             BeginTransaction();
             try
             {
-                CreateCommand(ReadDocument("Encore.sql"), new (string, object)[0]).ExecuteNonQuery();
+                Execute(ReadDocument("Encore.sql"));
 
                 foreach (string schemaName in new[] { "Prescription", "Encoding", "Translation", "SerialNumberValidator" })
                 {
-                    Insert("INSERT INTO XmlSchema (Name, Definition) VALUES (@name, @definition)",
+                    Execute("INSERT INTO XmlSchema (Name, Definition) VALUES (@name, @definition)",
                            ("@name", schemaName), ("@definition", Encrypt(ReadDocument(schemaName + ".xsd"))));
                 }
 
-                Insert("INSERT INTO PrescriptionTranslation (TranslationID, Definition, UpdatedBy) VALUES (1, @definition, 'setup')",
+                Execute("INSERT INTO PrescriptionTranslation (TranslationID, Definition, UpdatedBy) VALUES (1, @definition, 'setup')",
                        ("@definition", Encrypt(ReadDocument("Translations.xml"))));
 
                 foreach (XElement encoding in XElement.Parse(ReadDocument("Encodings.xml")).Elements("Encoding"))
                 {
-                    Insert("INSERT INTO EncodingDefinition (TransportType, MajorVersion, MinorVersion, Definition) VALUES (@transportType, @major, @minor, @definition)",
+                    Execute("INSERT INTO EncodingDefinition (TransportType, MajorVersion, MinorVersion, Definition) VALUES (@transportType, @major, @minor, @definition)",
                            ("@transportType", (string)encoding.Attribute("TransportType")), ("@major", (string)encoding.Attribute("MajorVersion")),
                            ("@minor", (string)encoding.Attribute("MinorVersion")), ("@definition", Encrypt(new XElement("Encodings", encoding).ToString())));
                 }
 
                 foreach (XElement group in XElement.Parse(ReadDocument("SupportedGroups.xml")).Elements("Group"))
                 {
-                    Insert("INSERT INTO SupportedGroup (Name) VALUES (@name)", ("@name", group.Value));
+                    Execute("INSERT INTO SupportedGroup (Name) VALUES (@name)", ("@name", group.Value));
                 }
 
                 CommitTransaction();
@@ -116,9 +115,12 @@ namespace Encore.DAL.Sqlite
             }
         }
 
-        private void Insert(string sql, params (string, object)[] parameters)
+        private void Execute(string sql, params (string, object)[] parameters)
         {
-            CreateCommand(sql, parameters).ExecuteNonQuery();
+            using (SqliteCommand command = CreateCommand(sql, parameters))
+            {
+                command.ExecuteNonQuery();
+            }
         }
 
         private static string ReadDocument(string name)
