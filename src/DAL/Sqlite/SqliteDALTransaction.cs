@@ -115,7 +115,7 @@ namespace Encore.DAL.Sqlite
             }
         }
 
-        private void Execute(string sql, params (string, object)[] parameters)
+        internal void Execute(string sql, params (string Name, object Value)[] parameters)
         {
             using (SqliteCommand command = CreateCommand(sql, parameters))
             {

@@ -15,10 +15,7 @@ namespace Encore.DAL.Sqlite
 
         protected void Execute(string sql, params (string, object)[] parameters)
         {
-            using (SqliteCommand command = _dalTransaction.CreateCommand(sql, parameters))
-            {
-                command.ExecuteNonQuery();
-            }
+            _dalTransaction.Execute(sql, parameters);
         }
 
         /// <summary>
