@@ -590,7 +590,7 @@ namespace Encore.BL.DeviceDefinition.Parser
         /// <param name="serialNumberRequired">if set to <c>true</c> [serial number required].</param>
         public void SetSerialNumber(bool serialNumberRequired)
         {
-            EncoreIdentity encoreIdentity = Thread.CurrentPrincipal.Identity as EncoreIdentity;
+            EncoreIdentity encoreIdentity = Thread.CurrentPrincipal?.Identity as EncoreIdentity;
             if (encoreIdentity != null)
             {
                 AppConfigFacade appConfigFacade = AppConfigFacade.Factory();
@@ -903,12 +903,12 @@ namespace Encore.BL.DeviceDefinition.Parser
         /// <returns>double</returns>
         public double ModDecimal(object value, object increment)
         {
-            double doubleValue = Convert.ToDouble(value);
+            decimal decimalValue = Convert.ToDecimal(value);
             
-            double doubleIncrement = Convert.ToDouble(increment);
+            decimal decimalIncrement = Convert.ToDecimal(increment);
 
-            // A zero increment gives NaN.
-            return doubleValue % doubleIncrement;
+            // The remainder is taken in decimal, so steps such as 0.1 divide exactly. A zero increment gives NaN.
+            return decimalIncrement == 0 ? double.NaN : (double)(decimalValue % decimalIncrement);
         }
         
         /// <summary>

@@ -411,13 +411,15 @@ namespace Encore.BL.DeviceDefinition.Parser
 
             lock (deviceDefinitionLock)
             {
-                if (!unitModeDictionary.ContainsKey(model))
+                // The parser translates the mode names for the thread's UI culture, so each culture keeps its own entry.
+                string key = String.Format(unitModeListKey, model, System.Globalization.CultureInfo.CurrentUICulture.Name);
+                if (!unitModeDictionary.ContainsKey(key))
                 {
                     DeviceDefinitionParser parser = new DeviceDefinitionParser();
-                    unitModeDictionary.Add(model, parser.GetUnitModes(model));
+                    unitModeDictionary.Add(key, parser.GetUnitModes(model));
                 }
 
-                unitModes = unitModeDictionary[model];
+                unitModes = unitModeDictionary[key];
             }
 
             return unitModes;

@@ -1250,9 +1250,11 @@ namespace Encore.BL.DeviceDefinition.Parser
                                 if (setting.Name.ToString() == "Include")
                                 {
                                     EncodingDefinition def = GetIncludeSettingElement(setting, type);
-                                    foreach (EncodingBlock block1 in definition.Blocks)
+                                    // An included block joins the block of its Id: one already defined, or the including block itself,
+                                    // whose own attributes stand.
+                                    foreach (EncodingBlock block1 in definition.Blocks.Concat(new[] { eBlock }))
                                     {
-                                        foreach (EncodingBlock settingSetInInclude in def.Blocks)
+                                        foreach (EncodingBlock settingSetInInclude in def.Blocks.ToList())
                                         {
                                             if (block1.Id == settingSetInInclude.Id)
                                             {
@@ -1316,6 +1318,7 @@ namespace Encore.BL.DeviceDefinition.Parser
                                     def.Settings.Rules.Add(rule);
                                 }
                                 eBlock = null;
+                                break;
                             }
                         }
 

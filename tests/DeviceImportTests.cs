@@ -85,6 +85,9 @@ namespace Encore.Tests
             Assert.Equal(new[] { "CPAP", "AutoCPAP" }, DeviceDefinitionUtilities.GetUnitModes("ZB300", "Standard"));
             Assert.Equal(new[] { "CPAP" }, DeviceDefinitionUtilities.GetUnitModes("ZB300", "Heated"));
             Assert.Equal(new[] { "CPAP=Constant pressure", "AutoCPAP=Automatic pressure" }, DeviceDefinitionUtilities.GetUnitModes("ZB300").Select(mode => mode.Key + "=" + mode.Value));
+            CultureInfo.CurrentUICulture = new CultureInfo("fr-FR");
+            Assert.Equal(new[] { "Pression constante", "Pression automatique" }, DeviceDefinitionUtilities.GetUnitModes("ZB300").Values);
+            CultureInfo.CurrentUICulture = new CultureInfo("en-US");
             Assert.Equal(new[] { "None", "Flex" }, DeviceDefinitionUtilities.GetUnitModeAttributes("ZB300", "Standard", "CPAP"));
 
             Dictionary<string, KeyValuePair<string, string>> encodings = DeviceDefinitionUtilities.GetSupportedEncodings("ZB300", "Standard", "CPAP", "None");

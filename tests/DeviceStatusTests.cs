@@ -70,12 +70,13 @@ namespace Encore.Tests
         [InlineData(6, false, false)]
         [InlineData(8, true, true)]
         [InlineData(null, false, false)]
-        public void A_company_that_requires_serial_numbers_overrides_the_callers_flag(int? companyId, bool flag, bool required)
+        [InlineData(null, true, true, false)]
+        public void A_company_that_requires_serial_numbers_overrides_the_callers_flag(int? companyId, bool flag, bool required, bool principalSet = true)
         {
             DeviceDefinitionBO prescription = Prescription(null);
             Thread.CurrentPrincipal = companyId.HasValue
                 ? new EncorePrincipal(new EncoreIdentity("user", companyId.Value, OfficeTypes.Clinic), EncoreRoleType.Clinician)
-                : (IPrincipal)new GenericPrincipal(new GenericIdentity("user"), new string[0]);
+                : principalSet ? new GenericPrincipal(new GenericIdentity("user"), new string[0]) : null;
             try
             {
                 prescription.SetSerialNumber(flag);

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using System.Workflow.Activities.Rules;
 using Encore.BL.DeviceDefinition.Parser;
 using Encore.DataContainers.Prescription;
+using Encore.Encryption;
 using Encore.Exception;
 using Xunit;
 
@@ -106,6 +108,47 @@ namespace Encore.Tests
             rx[5] = 0;
             crc -= 3;
             Assert.Equal(rx.Concat(new[] { (byte)crc, (byte)(crc >> 8) }), Encode(modem, 0)[1]);
+        }
+
+        /// <summary>
+        /// Stores an encoding document of version 1.0, encrypted as the database holds them.
+        /// </summary>
+        private static void AddEncoding(string transportType, string blocks)
+        {
+            string document = "<Encodings><Encoding TransportType='" + transportType + "' MajorVersion='1' MinorVersion='0'>" + blocks + "</Encoding></Encodings>";
+            Encryptor encryptor = new Encryptor(EncryptionAlgorithm.Aes) { IV = new byte[8] };
+            SampleDevices.Sql("INSERT INTO EncodingDefinition (TransportType, MajorVersion, MinorVersion, Definition) VALUES (@p0, '1', '0', @p1)",
+                              transportType, Convert.ToBase64String(encryptor.Encrypt(Encoding.UTF8.GetBytes(document), new byte[8])));
+        }
+
+        [Fact]
+        public void Included_blocks_join_the_including_block_which_keeps_its_own_size_order_and_container_type()
+        {
+            AddEncoding("USBMask", "<Block Id='Therapy' BlockSize='10' ExecutionOrder='5' ContainerType='Prescription'>"
+                                 + "<Setting Id='MaskType' PositionInBlock='8' ByteSize='1' ValueType='byte' ConvertFrom='int' /></Block>");
+            AddEncoding("USBBase", "<Block Id='Therapy' BlockSize='12' ExecutionOrder='2' ContainerType='Prescription'>"
+                                 + "<Setting Id='RampTime' PositionInBlock='0' ByteSize='1' ValueType='byte' ConvertFrom='int' /></Block>"
+                                 + "<Block Id='Comfort' BlockSize='1' ExecutionOrder='2' ContainerType='Prescription'>"
+                                 + "<Setting Id='HumidityLevel' PositionInBlock='0' ByteSize='1' ValueType='byte' ConvertFrom='int' /></Block>");
+            AddEncoding("USB", "<Block Id='Envelope' BlockSize='1' ExecutionOrder='1' ContainerType='UsbPrescription'>"
+                             + "<Setting Id='FormatVersion' PositionInBlock='0' ByteSize='1' ValueType='byte' Then='9' /></Block>"
+                             + "<Block Id='Therapy' BlockSize='16' ExecutionOrder='3' ContainerType='UsbPrescription'>"
+                             + "<Include TransportType='USBMask' MajorVersion='1' MinorVersion='0' /><Include TransportType='USBBase' MajorVersion='1' MinorVersion='0' />"
+                             + "<Setting Id='Pressure' PositionInBlock='12' ByteSize='4' ValueType='float' ConvertFrom='single' /></Block>");
+
+            EncodingDefinition usb = DeviceDefinitionUtilities.GetEncodingDefinition(typeof(RxEncoder), "ASV1", "Standard", "ASV", "AutoEPAP", "USB");
+
+            Assert.Equal(new[] { "Envelope 1 1 UsbPrescription", "Comfort 1 2 Prescription", "Therapy 16 3 UsbPrescription" },
+                         usb.Blocks.Select(block => $"{block.Id} {block.BlockSize} {block.ExecutionOrder} {block.ContainerType}"));
+            List<Rule> therapyRules = usb.Blocks[2].Settings.Rules.ToList();
+            Assert.Equal(new[] { "MaskType", "RampTime", "Pressure" }, therapyRules.Select(rule => rule.Name));
+            Assert.Equal(therapyRules.OrderByDescending(rule => rule.Priority), therapyRules);
+
+            byte[] therapy = new byte[16];
+            therapy[0] = 20;
+            therapy[8] = 2;
+            BitConverter.GetBytes(10.5f).CopyTo(therapy, 12);
+            Assert.Equal(new[] { new byte[] { 9 }, new byte[] { 3 }, therapy }, Encode(usb, 1));
         }
 
         [Fact]

@@ -35,14 +35,18 @@ namespace Encore.Tests
     [Collection("Database")]
     public class PrescriptionRuleTests
     {
-        private static DeviceUIPrescriptionDefinition Definition()
+        private const string ZB300 = "ZB300/Standard/CPAP/None";
+
+        /// <param name="device">Model, circuit type, mode and mode attribute, separated by '/'.</param>
+        private static DeviceUIPrescriptionDefinition Definition(string device = ZB300)
         {
-            return DeviceDefinitionUtilities.GetDeviceDefinition(typeof(DeviceDefinitionBO), "ZB300", "Standard", "CPAP", "None");
+            string[] d = device.Split('/');
+            return DeviceDefinitionUtilities.GetDeviceDefinition(typeof(DeviceDefinitionBO), d[0], d[1], d[2], d[3]);
         }
 
-        private static List<string> Validate(string settingId, string value, string missingSettingId = null)
+        private static List<string> Validate(string settingId, string value, string missingSettingId = null, string device = ZB300)
         {
-            DeviceUIPrescriptionDefinition definition = Definition();
+            DeviceUIPrescriptionDefinition definition = Definition(device);
             foreach (DeviceDisplaySettingGroup group in definition.DisplaySettingsGroups.Values)
             {
                 group.DisplaySettings.RemoveAll(setting => setting.Id == missingSettingId);
@@ -53,7 +57,8 @@ namespace Encore.Tests
             }
 
             RxValidator validator = new RxValidator(definition);
-            RuleSet rules = DeviceDefinitionUtilities.GetDeviceValidationRules(typeof(RxValidator), "ZB300", "Standard", "CPAP", "None");
+            string[] d = device.Split('/');
+            RuleSet rules = DeviceDefinitionUtilities.GetDeviceValidationRules(typeof(RxValidator), d[0], d[1], d[2], d[3]);
             rules.Execute(new RuleExecution(new RuleValidation(typeof(RxValidator), null), validator));
             return validator.Errors;
         }
@@ -69,9 +74,11 @@ namespace Encore.Tests
         [InlineData("MaskReminderText", "x", "MaskReminderTextMinLengthCheck")]
         [InlineData("MaskReminderText", "Replace the mask cushion", "MaskReminderTextMaxLengthCheck")]
         [InlineData("RampStartPressure", "12", "RampStartNotAbovePressure")]
-        public void Validation_reports_exactly_the_failing_checks(string settingId, string value, string errors)
+        [InlineData("TiMax", "1.2", "", "ASV1/Standard/ASV/AutoEPAP")]
+        [InlineData("TiMax", "1.25", "TiMaxIncrementCheck", "ASV1/Standard/ASV/AutoEPAP")]
+        public void Validation_reports_exactly_the_failing_checks(string settingId, string value, string errors, string device = ZB300)
         {
-            Assert.Equal(errors.Split(','), Validate(settingId, value));
+            Assert.Equal(errors.Split(',', StringSplitOptions.RemoveEmptyEntries), Validate(settingId, value, null, device));
         }
 
         [Fact]
