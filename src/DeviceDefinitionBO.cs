@@ -1078,8 +1078,8 @@ namespace Encore.BL.DeviceDefinition.Parser
             int end = 0;
             string token = string.Empty;
             // This expects the shape "(key,value),(key,value)": the pair separator is assumed to
-            // be one character, skipped by end + 2. Value types other than Int32 and Decimal leave
-            // parsedValue null. Decimal values are parsed as float with the current culture.
+            // be one character, skipped by end + 2. Value types other than Int32, Decimal and String leave
+            // parsedValue null. Decimal values take a '.' decimal point, as the definitions write them, in any culture.
             index = values.IndexOf("(");
             while (index > -1)
             {
@@ -1094,7 +1094,10 @@ namespace Encore.BL.DeviceDefinition.Parser
                         parsedValue = Int32.Parse(portions[1]);
                         break;
                     case "System.Decimal":
-                        parsedValue = float.Parse(portions[1]);
+                        parsedValue = Decimal.Parse(portions[1], new CultureInfo("en-US").NumberFormat);
+                        break;
+                    case "System.String":
+                        parsedValue = portions[1];
                         break;
                 }
                 KeyValuePair<string, object> kvp = new KeyValuePair<string, object>(portions[0], parsedValue);

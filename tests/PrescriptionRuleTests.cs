@@ -160,6 +160,27 @@ namespace Encore.Tests
         }
 
         [Fact]
+        public void List_options_set_from_text_keep_their_value_type_in_a_comma_decimal_culture()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                DeviceDefinitionBO asv = new DeviceDefinitionBO("Standard", "ASV", "AutoEPAP", "ASV1");
+                asv.SetStringValues("RiseTime.Values", "(Short,0.3),(Long,0.6)");
+                Assert.Equal(new object[] { 0.3m, 0.6m }, asv.DisplaySettings.Single(setting => setting.Id == "RiseTime").Values.Select(option => option.Value));
+
+                DeviceDefinitionBO prescription = new DeviceDefinitionBO("Standard", "CPAP", "None", "ZB300");
+                prescription.SetStringValues("MaskType.Values", "(Nasal mask,Nasal),(Full face mask,FullFace)");
+                Assert.Equal(new object[] { "Nasal", "FullFace" }, prescription.DisplaySettings.Single(setting => setting.Id == "MaskType").Values.Select(option => option.Value));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void Settings_go_out_to_and_come_back_from_DeviceRxData()
         {
             DeviceDefinitionBO prescription = new DeviceDefinitionBO("Standard", "CPAP", "None", "ZB300");
