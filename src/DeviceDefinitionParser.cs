@@ -808,7 +808,7 @@ namespace Encore.BL.DeviceDefinition.Parser
                         }
                         else
                         {
-                            encodingBlock.Id = this._topLevelBlockId;
+                            encodingBlock.Id = att.Value;
                         }
                         break;
                     case "BLOCKSIZE":

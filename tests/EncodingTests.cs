@@ -133,7 +133,7 @@ namespace Encore.Tests
             AddEncoding("USB", "<Block Id='Envelope' BlockSize='1' ExecutionOrder='1' ContainerType='UsbPrescription'>"
                              + "<Setting Id='FormatVersion' PositionInBlock='0' ByteSize='1' ValueType='byte' Then='9' /></Block>"
                              + "<Block Id='Therapy' BlockSize='16' ExecutionOrder='3' ContainerType='UsbPrescription'>"
-                             + "<Include TransportType='USBMask' MajorVersion='1' MinorVersion='0' /><Include TransportType='USBBase' MajorVersion='1' MinorVersion='0' />"
+                             + "<Include TransportType='USBBase' MajorVersion='1' MinorVersion='0' /><Include TransportType='USBMask' MajorVersion='1' MinorVersion='0' />"
                              + "<Setting Id='Pressure' PositionInBlock='12' ByteSize='4' ValueType='float' ConvertFrom='single' /></Block>");
 
             EncodingDefinition usb = DeviceDefinitionUtilities.GetEncodingDefinition(typeof(RxEncoder), "ASV1", "Standard", "ASV", "AutoEPAP", "USB");
@@ -141,7 +141,7 @@ namespace Encore.Tests
             Assert.Equal(new[] { "Envelope 1 1 UsbPrescription", "Comfort 1 2 Prescription", "Therapy 16 3 UsbPrescription" },
                          usb.Blocks.Select(block => $"{block.Id} {block.BlockSize} {block.ExecutionOrder} {block.ContainerType}"));
             List<Rule> therapyRules = usb.Blocks[2].Settings.Rules.ToList();
-            Assert.Equal(new[] { "MaskType", "RampTime", "Pressure" }, therapyRules.Select(rule => rule.Name));
+            Assert.Equal(new[] { "RampTime", "MaskType", "Pressure" }, therapyRules.Select(rule => rule.Name));
             Assert.Equal(therapyRules.OrderByDescending(rule => rule.Priority), therapyRules);
 
             byte[] therapy = new byte[16];
