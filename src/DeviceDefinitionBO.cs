@@ -676,15 +676,15 @@ namespace Encore.BL.DeviceDefinition.Parser
                         epapValue = Convert.ToDecimal(minEpapSetting.Max, culture.NumberFormat);
                     }
 
-                    decimal minPressureSupportG1 = maxPressureSupportValue;
+                    decimal newMaxPressureSupport = maxPressureSupportValue;
                     if (epapValue < Convert.ToDecimal(minEpapSetting.Min, culture.NumberFormat))
                     {
                         epapValue = Convert.ToDecimal(minEpapSetting.Min, culture.NumberFormat);
-                        minPressureSupportG1 = maxPressureValue - epapValue;
+                        newMaxPressureSupport = maxPressureValue - epapValue;
                     }
 
                     SetDecimalValue(minEpapSetting.Id + ".CurrentValue", epapValue);
-                    SetDecimalValue(maxPressureSupportSetting.Id + ".CurrentValue", minPressureSupportG1);
+                    SetDecimalValue(maxPressureSupportSetting.Id + ".CurrentValue", newMaxPressureSupport);
                 }
 
                 // This keeps MaxPressure >= MaxEPAP + MinPressureSupport. Example: MaxPressure 20,
@@ -692,22 +692,22 @@ namespace Encore.BL.DeviceDefinition.Parser
                 // floor is hit, MinPS becomes MaxPressure minus that floor.
                 if (maxPressureValue < (maxEpapValue + minPressureSupportValue))
                 {
-                    decimal maxEpapG1 = maxPressureValue - minPressureSupportValue;
+                    decimal newMaxEpap = maxPressureValue - minPressureSupportValue;
 
-                    if (maxEpapG1 > Convert.ToDecimal(maxEpapSetting.Max, culture.NumberFormat))
+                    if (newMaxEpap > Convert.ToDecimal(maxEpapSetting.Max, culture.NumberFormat))
                     {
-                        maxEpapG1 = Convert.ToDecimal(maxEpapSetting.Max, culture.NumberFormat);
+                        newMaxEpap = Convert.ToDecimal(maxEpapSetting.Max, culture.NumberFormat);
                     }
 
-                    decimal minPressureSupportG2 = minPressureSupportValue;
-                    if (maxEpapG1 < Convert.ToDecimal(maxEpapSetting.Min, culture.NumberFormat))
+                    decimal newMinPressureSupport = minPressureSupportValue;
+                    if (newMaxEpap < Convert.ToDecimal(maxEpapSetting.Min, culture.NumberFormat))
                     {
-                        maxEpapG1 = Convert.ToDecimal(maxEpapSetting.Min, culture.NumberFormat);
-                        minPressureSupportG2 = maxPressureValue - maxEpapG1;
+                        newMaxEpap = Convert.ToDecimal(maxEpapSetting.Min, culture.NumberFormat);
+                        newMinPressureSupport = maxPressureValue - newMaxEpap;
                     }
 
-                    SetDecimalValue(maxEpapSetting.Id + ".CurrentValue", maxEpapG1);
-                    SetDecimalValue(minPressureSupportSetting.Id + ".CurrentValue", minPressureSupportG2);
+                    SetDecimalValue(maxEpapSetting.Id + ".CurrentValue", newMaxEpap);
+                    SetDecimalValue(minPressureSupportSetting.Id + ".CurrentValue", newMinPressureSupport);
                 }
             }
 
@@ -716,21 +716,21 @@ namespace Encore.BL.DeviceDefinition.Parser
                 // Pressure support is capped by the gap between MaxPressure and the new MinEPAP.
                 // Example: 20 - 8 = 12, clamped to MaxPressureSupport's Min and Max. MaxPS is
                 // lowered only if it exceeds this cap, and it is never raised here.
-                decimal minPressureSupportG3 = maxPressureValue - minEpapValue;
+                decimal newMaxPressureSupport = maxPressureValue - minEpapValue;
 
-                if (minPressureSupportG3 > Convert.ToDecimal(maxPressureSupportSetting.Max, culture.NumberFormat))
+                if (newMaxPressureSupport > Convert.ToDecimal(maxPressureSupportSetting.Max, culture.NumberFormat))
                 {
-                    minPressureSupportG3 = Convert.ToDecimal(maxPressureSupportSetting.Max, culture.NumberFormat);
+                    newMaxPressureSupport = Convert.ToDecimal(maxPressureSupportSetting.Max, culture.NumberFormat);
                 }
 
-                if (minPressureSupportG3 < Convert.ToDecimal(maxPressureSupportSetting.Min, culture.NumberFormat))
+                if (newMaxPressureSupport < Convert.ToDecimal(maxPressureSupportSetting.Min, culture.NumberFormat))
                 {
-                    minPressureSupportG3 = Convert.ToDecimal(maxPressureSupportSetting.Min, culture.NumberFormat);
+                    newMaxPressureSupport = Convert.ToDecimal(maxPressureSupportSetting.Min, culture.NumberFormat);
                 }
 
-                if (maxPressureSupportValue > minPressureSupportG3)
+                if (maxPressureSupportValue > newMaxPressureSupport)
                 {
-                    SetDecimalValue(maxPressureSupportSetting.Id + ".CurrentValue", minPressureSupportG3);
+                    SetDecimalValue(maxPressureSupportSetting.Id + ".CurrentValue", newMaxPressureSupport);
                 }
 
                 // This keeps MinEPAP <= MaxEPAP and, when a ramp exists, RampStartPressure <=
@@ -756,19 +756,19 @@ namespace Encore.BL.DeviceDefinition.Parser
                 // This is the room left for MinPressureSupport above MaxEPAP. If it falls below
                 // MinPS's own minimum, the minimum is used and MaxPressure is raised to MaxEPAP +
                 // that minimum. Example: MaxEPAP 19, MaxPressure 20, Min 3 gives MaxPressure 22.
-                decimal minPressureSupportG4 = maxPressureValue - maxEpapValue;
+                decimal newMinPressureSupport = maxPressureValue - maxEpapValue;
 
-                if (minPressureSupportG4 < Convert.ToDecimal(minPressureSupportSetting.Min, culture.NumberFormat))
+                if (newMinPressureSupport < Convert.ToDecimal(minPressureSupportSetting.Min, culture.NumberFormat))
                 {
-                    minPressureSupportG4 = Convert.ToDecimal(minPressureSupportSetting.Min, culture.NumberFormat);
-                    decimal maxPressureG4 = maxEpapValue + minPressureSupportG4;
+                    newMinPressureSupport = Convert.ToDecimal(minPressureSupportSetting.Min, culture.NumberFormat);
+                    decimal newMaxPressure = maxEpapValue + newMinPressureSupport;
 
-                    SetDecimalValue(minPressureSupportSetting.Id + ".CurrentValue", minPressureSupportG4);
-                    SetDecimalValue(maxPressureSetting.Id + ".CurrentValue", maxPressureG4);
+                    SetDecimalValue(minPressureSupportSetting.Id + ".CurrentValue", newMinPressureSupport);
+                    SetDecimalValue(maxPressureSetting.Id + ".CurrentValue", newMaxPressure);
                 }
-                else if (minPressureSupportValue > minPressureSupportG4)
+                else if (minPressureSupportValue > newMinPressureSupport)
                 {
-                    SetDecimalValue(minPressureSupportSetting.Id + ".CurrentValue", minPressureSupportG4);
+                    SetDecimalValue(minPressureSupportSetting.Id + ".CurrentValue", newMinPressureSupport);
                 }
             }
 
@@ -779,20 +779,20 @@ namespace Encore.BL.DeviceDefinition.Parser
                 // MaxPS. Example: Max 25, MinEPAP 12, PS 15 gives MinEPAP 10.
                 if (maxPressureValue < (minEpapValue + maxPressureSupportValue))
                 {
-                    decimal maxPressureG5 = minEpapValue + maxPressureSupportValue;
+                    decimal newMaxPressure = minEpapValue + maxPressureSupportValue;
 
-                    if (maxPressureG5 > Convert.ToDecimal(maxPressureSetting.Max, culture.NumberFormat))
+                    if (newMaxPressure > Convert.ToDecimal(maxPressureSetting.Max, culture.NumberFormat))
                     {
-                        maxPressureG5 = Convert.ToDecimal(maxPressureSetting.Max, culture.NumberFormat);
+                        newMaxPressure = Convert.ToDecimal(maxPressureSetting.Max, culture.NumberFormat);
 
-                        decimal minEpapG5 = maxPressureG5 - maxPressureSupportValue;
+                        decimal newMinEpap = newMaxPressure - maxPressureSupportValue;
 
-                        SetDecimalValue(maxPressureSetting.Id + ".CurrentValue", maxPressureG5);
-                        SetDecimalValue(minEpapSetting.Id + ".CurrentValue", minEpapG5);
+                        SetDecimalValue(maxPressureSetting.Id + ".CurrentValue", newMaxPressure);
+                        SetDecimalValue(minEpapSetting.Id + ".CurrentValue", newMinEpap);
                     }
                     else
                     {
-                        SetDecimalValue(maxPressureSetting.Id + ".CurrentValue", maxPressureG5);
+                        SetDecimalValue(maxPressureSetting.Id + ".CurrentValue", newMaxPressure);
                     }
                 }
 
@@ -814,17 +814,17 @@ namespace Encore.BL.DeviceDefinition.Parser
                 {
                     // This is the MinPS counterpart to the MaxPS branch: MaxPressure must cover
                     // MaxEPAP + MinPS. If it is capped at its Max, MaxEPAP absorbs the difference.
-                    decimal maxPressureS6 = maxEpapValue + minPressureSupportValue;
-                    if (maxPressureS6 > Convert.ToDecimal(maxPressureSetting.Max, culture.NumberFormat))
+                    decimal newMaxPressure = maxEpapValue + minPressureSupportValue;
+                    if (newMaxPressure > Convert.ToDecimal(maxPressureSetting.Max, culture.NumberFormat))
                     {
-                        maxPressureS6 = Convert.ToDecimal(maxPressureSetting.Max, culture.NumberFormat);
-                        decimal maxEpapS6 = maxPressureS6 - minPressureSupportValue;
-                        SetDecimalValue(maxPressureSetting.Id + ".CurrentValue", maxPressureS6);
-                        SetDecimalValue(maxEpapSetting.Id + ".CurrentValue", maxEpapS6);
+                        newMaxPressure = Convert.ToDecimal(maxPressureSetting.Max, culture.NumberFormat);
+                        decimal newMaxEpap = newMaxPressure - minPressureSupportValue;
+                        SetDecimalValue(maxPressureSetting.Id + ".CurrentValue", newMaxPressure);
+                        SetDecimalValue(maxEpapSetting.Id + ".CurrentValue", newMaxEpap);
                     }
                     else
                     {
-                        SetDecimalValue(maxPressureSetting.Id + ".CurrentValue", maxPressureS6);
+                        SetDecimalValue(maxPressureSetting.Id + ".CurrentValue", newMaxPressure);
                     }
                 }
             }
@@ -836,24 +836,24 @@ namespace Encore.BL.DeviceDefinition.Parser
                 // own Min.
                 if (maxPressureValue < (rampStartPressureValue + maxPressureSupportValue))
                 {
-                    decimal maxPressureG7 = rampStartPressureValue + maxPressureSupportValue;
+                    decimal newMaxPressure = rampStartPressureValue + maxPressureSupportValue;
 
-                    if (maxPressureG7 > Convert.ToDecimal(maxPressureSetting.Max, culture.NumberFormat))
+                    if (newMaxPressure > Convert.ToDecimal(maxPressureSetting.Max, culture.NumberFormat))
                     {
-                        maxPressureG7 = Convert.ToDecimal(maxPressureSetting.Max, culture.NumberFormat);
-                        decimal minEpapG7 = maxPressureG7 - rampStartPressureValue;
+                        newMaxPressure = Convert.ToDecimal(maxPressureSetting.Max, culture.NumberFormat);
+                        decimal newMaxPressureSupport = newMaxPressure - rampStartPressureValue;
 
-                        if (minEpapG7 < Convert.ToDecimal(maxPressureSupportSetting.Min, culture.NumberFormat))
+                        if (newMaxPressureSupport < Convert.ToDecimal(maxPressureSupportSetting.Min, culture.NumberFormat))
                         {
-                            minEpapG7 = Convert.ToDecimal(maxPressureSupportSetting.Min, culture.NumberFormat);
+                            newMaxPressureSupport = Convert.ToDecimal(maxPressureSupportSetting.Min, culture.NumberFormat);
                         }
 
-                        SetDecimalValue(maxPressureSupportSetting.Id + ".CurrentValue", minEpapG7);
-                        SetDecimalValue(maxPressureSetting.Id + ".CurrentValue", maxPressureG7);
+                        SetDecimalValue(maxPressureSupportSetting.Id + ".CurrentValue", newMaxPressureSupport);
+                        SetDecimalValue(maxPressureSetting.Id + ".CurrentValue", newMaxPressure);
                     }
                     else
                     {
-                        SetDecimalValue(maxPressureSetting.Id + ".CurrentValue", maxPressureG7);
+                        SetDecimalValue(maxPressureSetting.Id + ".CurrentValue", newMaxPressure);
                     }
                 }
 

@@ -1252,15 +1252,15 @@ namespace Encore.BL.DeviceDefinition.Parser
                                     EncodingDefinition def = GetIncludeSettingElement(setting, type);
                                     // An included block joins the block of its Id: one already defined, or the including block itself,
                                     // whose own attributes stand.
-                                    foreach (EncodingBlock block1 in definition.Blocks.Concat(new[] { eBlock }))
+                                    foreach (EncodingBlock targetBlock in definition.Blocks.Concat(new[] { eBlock }))
                                     {
                                         foreach (EncodingBlock settingSetInInclude in def.Blocks.ToList())
                                         {
-                                            if (block1.Id == settingSetInInclude.Id)
+                                            if (targetBlock.Id == settingSetInInclude.Id)
                                             {
                                                 foreach (Rule includedRule in settingSetInInclude.Settings.Rules)
                                                 {
-                                                    block1.Settings.Rules.Add(includedRule);
+                                                    targetBlock.Settings.Rules.Add(includedRule);
                                                 }
                                                 def.Blocks.Remove(settingSetInInclude);
                                             }
@@ -1401,16 +1401,16 @@ namespace Encore.BL.DeviceDefinition.Parser
                         //Get rules for ranges
                         if (string.Compare(displaySetting.Type, "Range", true) == 0)
                         {
-                            string modOp2 = string.Empty;
+                            string modOp = string.Empty;
                             if (displaySetting.ValueType == typeof(decimal))
                             {
                                 valueOp = "GetDecimalValue('";
-                                modOp2 = "ModDecimal(";
+                                modOp = "ModDecimal(";
                             }
                             else if (displaySetting.ValueType == typeof(int))
                             {
                                 valueOp = "GetIntegerValue('";
-                                modOp2 = "ModInt(";
+                                modOp = "ModInt(";
                             }
 
                             if (displaySetting.Min != null)
@@ -1481,7 +1481,7 @@ namespace Encore.BL.DeviceDefinition.Parser
                             {
                                 Rule incrementRule = null;
                                 ruleId = displaySetting.Id + "IncrementCheck";
-                                conditionString = modOp2 + valueOp + displaySetting.Id + ".CurrentValue'), " + displaySetting.Increment.ToString() + ") .EQ.  0";
+                                conditionString = modOp + valueOp + displaySetting.Id + ".CurrentValue'), " + displaySetting.Increment.ToString() + ") .EQ.  0";
 
                                 if (!displaySetting.Optional)
                                 {
