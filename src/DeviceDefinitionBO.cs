@@ -209,30 +209,27 @@ namespace Encore.BL.DeviceDefinition.Parser
                 rules.Rules.Add(ruleToRun);
             }
 
-            RuleExecution execution;
             // Validation is against this type, so rule expressions may call any public member
             // here, such as SetDecimalValue, RunRule or GetFirmwareFromSerialNumber.
             RuleValidation validation = new RuleValidation(typeof(DeviceDefinitionBO), null);
+            RuleExecution execution = new RuleExecution(validation, this);
+            try
             {
-                execution = new RuleExecution(validation, this);
-                try
-                {
-                    rules.Execute(execution);
-                }
-                catch (RuleSetValidationException e)
-                {
-                    Log.LogError("Errors executing setting changed rules.", e, MethodBase.GetCurrentMethod().DeclaringType);
+                rules.Execute(execution);
+            }
+            catch (RuleSetValidationException e)
+            {
+                Log.LogError("Errors executing setting changed rules.", e, MethodBase.GetCurrentMethod().DeclaringType);
 
-                    foreach (ValidationError error in validation.Errors)
-                    {
-                        string msg = "Rule Validation Error when processing setting changed: {0}, Error Number: {1}, Error Text: {2}, Failed Property: {3}";
-                        msg = string.Format(msg, FullSettingPropName, error.ErrorNumber, error.ErrorText, error.PropertyName);
-                        Log.LogError(msg, MethodBase.GetCurrentMethod().DeclaringType);
-                    }
-                    // The exception is rethrown after logging, so a bad rule aborts the setting
-                    // change. RunRule below only logs instead.
-                    throw;
+                foreach (ValidationError error in validation.Errors)
+                {
+                    string msg = "Rule Validation Error when processing setting changed: {0}, Error Number: {1}, Error Text: {2}, Failed Property: {3}";
+                    msg = string.Format(msg, FullSettingPropName, error.ErrorNumber, error.ErrorText, error.PropertyName);
+                    Log.LogError(msg, MethodBase.GetCurrentMethod().DeclaringType);
                 }
+                // The exception is rethrown after logging, so a bad rule aborts the setting
+                // change. RunRule below only logs instead.
+                throw;
             }
         }
 
@@ -351,22 +348,20 @@ namespace Encore.BL.DeviceDefinition.Parser
             }
 
             RuleValidation validation = new RuleValidation(typeof(DeviceDefinitionBO), null);
+            RuleExecution execution = new RuleExecution(validation, this);
+            try
             {
-                RuleExecution execution = new RuleExecution(validation, this);
-                try
-                {
-                    rules.Execute(execution);
-                }
-                catch (RuleSetValidationException e)
-                {
-                    Log.LogError(string.Format("Errors executing Run Rule for rule ID {0}.", ruleID), e, MethodBase.GetCurrentMethod().DeclaringType);
+                rules.Execute(execution);
+            }
+            catch (RuleSetValidationException e)
+            {
+                Log.LogError(string.Format("Errors executing Run Rule for rule ID {0}.", ruleID), e, MethodBase.GetCurrentMethod().DeclaringType);
 
-                    foreach (ValidationError error in validation.Errors)
-                    {
-                        string msg = "Rule Validation Error when running rule ID : {0}, Error Number: {1}, Error Text: {2}, Failed Property: {3}";
-                        msg = string.Format(msg, ruleID, error.ErrorNumber, error.ErrorText, error.PropertyName);
-                        Log.LogError(msg, MethodBase.GetCurrentMethod().DeclaringType);
-                    }
+                foreach (ValidationError error in validation.Errors)
+                {
+                    string msg = "Rule Validation Error when running rule ID : {0}, Error Number: {1}, Error Text: {2}, Failed Property: {3}";
+                    msg = string.Format(msg, ruleID, error.ErrorNumber, error.ErrorText, error.PropertyName);
+                    Log.LogError(msg, MethodBase.GetCurrentMethod().DeclaringType);
                 }
             }
         }
@@ -1188,9 +1183,7 @@ namespace Encore.BL.DeviceDefinition.Parser
                             }
                             else
                             {
-                                decimal temp = Convert.ToDecimal(o);
-                                object tempResult = temp;
-                                value = (T)tempResult;
+                                value = (T)(object)Convert.ToDecimal(o);
                             }
                         }
                         else if (typeof(T) == typeof(int))
@@ -1201,9 +1194,7 @@ namespace Encore.BL.DeviceDefinition.Parser
                             }
                             else
                             {
-                                int temp = Convert.ToInt32(o);
-                                object tempResult = temp;
-                                value = (T)tempResult;
+                                value = (T)(object)Convert.ToInt32(o);
                             }
                         }
                         else
@@ -1247,9 +1238,7 @@ namespace Encore.BL.DeviceDefinition.Parser
                         // away from zero, before it is stored. For example 7.25 becomes 7.3 and
                         // -7.25 becomes -7.3. Rules that compare values must therefore expect
                         // one-decimal precision.
-                        decimal temp = decimal.Round(Convert.ToDecimal(value), 1, MidpointRounding.AwayFromZero);
-                        object tempResult = temp;
-                        value = (T)tempResult;
+                        value = (T)(object)decimal.Round(Convert.ToDecimal(value), 1, MidpointRounding.AwayFromZero);
                     }
                     item.GetType().GetProperty(settingProp).SetValue(item, value, BindingFlags.Default, null, null, null);
                     item.Changed = true;
@@ -1333,8 +1322,7 @@ namespace Encore.BL.DeviceDefinition.Parser
         public void RunPresentationRules(bool runRulesThatModifiyValues)
         {
             RuleValidation validation = new RuleValidation(typeof(DeviceDefinitionBO), null);
-            RuleExecution execution;
-            execution = new RuleExecution(validation, this);
+            RuleExecution execution = new RuleExecution(validation, this);
             // This throws NullReferenceException when the definition has no presentation rules,
             // unlike ProcessSettingChanged and RunRule, which return early.
             foreach (Rule rule in _presentationRules.Rules)

@@ -128,7 +128,7 @@ namespace Encore.BL.DeviceDefinition.Parser
 
             public int GetHashCode(string[] obj)
             {
-                return obj.Aggregate((accumulator, item) => accumulator = accumulator + "|" + item).GetHashCode();
+                return obj.Aggregate((accumulator, item) => accumulator + "|" + item).GetHashCode();
             }
         }
 

@@ -757,7 +757,6 @@ namespace Encore.BL.DeviceDefinition.Parser
                 // This is the inverse of the leaf test in GetProperties, so methods are gathered
                 // from exactly the types whose properties are flattened.
                 if (property.PropertyType.GetProperties().Count() != 0
-                    && !property.PropertyType.FullName.StartsWith("System.")
                     && !property.PropertyType.FullName.StartsWith("System."))
                     rules.AddRange(GetMethods(property.PropertyType, parent));
             }
